@@ -1,0 +1,6 @@
+using System.Reflection;
+
+namespace zenlera.ASyncWorker.Shared
+{
+  public delegate Assembly AssemblyResolverDelegate(object _Sender, System.ResolveEventArgs _Args);
+}

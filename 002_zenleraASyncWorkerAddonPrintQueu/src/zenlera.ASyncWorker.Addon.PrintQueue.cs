@@ -455,7 +455,7 @@ namespace zenlera.ASyncWorker.Addon.PrintQueue {
                                         druckauftrag.EMailInfo.SMTPServer = Settings.SMTPServer;
                                         druckauftrag.EMailInfo.SMTPPort = $"{Settings.SMTPPort}";
                                         druckauftrag.EMailInfo.SMTPUser = Settings.SMTPUser;
-                                        druckauftrag.EMailInfo.SMTPPassword = Settings.SMTPPassword.ToString();
+                                        druckauftrag.EMailInfo.SMTPPassword = new System.Net.NetworkCredential(string.Empty, Settings.SMTPPassword).Password;
                                     }
                                     if (druckauftrag.DataSet == null) PrintModul.PrintDataSource(druckauftrag.Addin, druckauftrag.Kategorie, druckauftrag.EtikettName, druckauftrag.Drucker, druckauftrag.ParameterValues, druckauftrag.MarkerValues, druckauftrag.EMailInfo, druckauftrag.Anzahl, druckauftrag.Mandant, false, IsDebug);
                                     else PrintModul.PrintDataSet(druckauftrag.Addin, druckauftrag.Kategorie, druckauftrag.EtikettName, druckauftrag.Drucker, druckauftrag.DataSet, druckauftrag.EMailInfo, druckauftrag.Anzahl, druckauftrag.Mandant, false, IsDebug);

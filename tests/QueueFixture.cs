@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -39,6 +40,10 @@ namespace zenlera.ASyncWorker.Tests
       Settings.MandantId = 1;
       Settings.SMTPServer = "127.0.0.1";
       Settings.SMTPPort = SmtpPort;
+      // The Office Line stand-in opens the database that the OL add-in's DBName names in this program's config file
+      Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+      config.ConnectionStrings.ConnectionStrings["OfficeLine"].ConnectionString = SqlConExt.ConnectionString;
+      config.Save();
     }
 
     /// <summary>
@@ -101,7 +106,7 @@ namespace zenlera.ASyncWorker.Tests
       throw new Exception($"Nothing listens on port {_Port}");
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
       var listener = new TcpListener(IPAddress.Loopback, 0);
       listener.Start();

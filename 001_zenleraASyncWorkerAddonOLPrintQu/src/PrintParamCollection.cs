@@ -61,7 +61,7 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
             // Casts the local enum to the library's DataTypeSimple by value, so both must keep the
             // same member order.
             foreach (var key in Keys)
-                npc.Add(new NamedParameter(key, this[key].Value, this[key].DataType));
+                npc.Add(new NamedParameter(key, this[key].Value, (Enumerations.DataTypeSimple)this[key].DataType));
 
             return npc;
         }

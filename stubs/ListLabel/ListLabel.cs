@@ -128,7 +128,7 @@ namespace combit.Reporting
         AddAddresses(mail.CC, options.Get(LlExportOption.EmailCc));
         AddAddresses(mail.Bcc, options.Get(LlExportOption.EmailBcc));
         mail.Subject = options.Get(LlExportOption.EmailSubject);
-        mail.Body = options.Get(LlExportOption.EmailText);
+        mail.Body = options.Get(LlExportOption.EmailText) ?? "";
         if (options.TryGetValue("Export.Mail.Body:text/html", out string html) && !string.IsNullOrEmpty(html))
           mail.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(html, null, "text/html"));
         mail.Attachments.Add(new Attachment(new MemoryStream(document), "export.pdf", "application/pdf"));

@@ -33,7 +33,7 @@ namespace zenlera.ASyncWorker.Tests
       int sqlPort = FreePort();
       Process sql = Start("dotnet", $"\"{Path.Combine(Root, "stubs/SqlServer/bin/Debug/net10.0/SqlServerStub.dll")}\" {sqlPort} \"{dbFile}\" \"{Path.Combine(Root, "003_zenleraASyncWorkerShared/sql/netDruckauftraege.sql")}\"");
       if (sql.StandardOutput.ReadLine()?.Contains("listening") != true)
-        throw new Exception("SQL Server stand-in did not start: " + sql.StandardError.ReadToEnd());
+        throw new Exception("SQL Server stand-in did not start");
       Start("/usr/bin/python3", $"-m aiosmtpd -n -l 127.0.0.1:{SmtpPort} -c aiosmtpd.handlers.Mailbox \"{MailDir}\"");
       WaitForPort(SmtpPort);
       SqlConExt.ConnectionString = $"Data Source=127.0.0.1,{sqlPort};Initial Catalog=zenlera;User ID=sa;Password=zenlera";
@@ -91,7 +91,7 @@ namespace zenlera.ASyncWorker.Tests
 
     private Process Start(string _File, string _Arguments)
     {
-      var process = Process.Start(new ProcessStartInfo(_File, _Arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+      var process = Process.Start(new ProcessStartInfo(_File, _Arguments) { UseShellExecute = false, RedirectStandardOutput = true });
       processes.Add(process);
       return process;
     }

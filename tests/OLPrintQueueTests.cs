@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using Sagede.OfficeLine.Engine;
 using Xunit;
@@ -69,7 +68,7 @@ namespace zenlera.ASyncWorker.Tests
       string mail = mails.Single(m => m.Contains("Subject: Rechnung 4711"));
       foreach (string header in new[] { "Sender: druck@firma.test", "From: buchhaltung@firma.test", "To: a@kunde.test, b@kunde.test", "Cc: c@kunde.test", "Reply-To: r@firma.test", "X-RcptTo: a@kunde.test, b@kunde.test, c@kunde.test, d@firma.test", "<b>Anbei</b>", "name=Rechnung.pdf" })
         Assert.Contains(header, mail);
-      Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("RPTVKRechnung" + Environment.NewLine + $"netAuftragsnummer={rechnung}")), mail.Replace("\n", ""));
+      Assert.StartsWith("RPTVKRechnung" + Environment.NewLine + $"netAuftragsnummer={rechnung}" + Environment.NewLine, QueueFixture.Attachment(mail));
       Assert.Contains("name=Mahnung.pdf", mails.Single(m => m.Contains("Subject: Mahnung")));
       Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), $"{rechnung}.pdf")));
       Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "Mahnung-1.pdf")));

@@ -83,7 +83,7 @@ namespace zenlera.ASyncWorker.Tests
       Assert.Contains("X-RcptTo: a@kunde.test, b@kunde.test, c@kunde.test, lager@firma.test, d@firma.test", mail);
       Assert.Contains("<p>Anbei</p>", mail);
       Assert.Contains("name=export.pdf", mail);
-      Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("Artikel: 1; Schraube")).Substring(0, 24), mail);
+      Assert.Equal("Artikel: 1; Schraube" + Environment.NewLine, QueueFixture.Attachment(mail));
       Assert.False(Exists(nr));
     }
 

@@ -7,6 +7,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 using zenlera.ASyncWorker.Shared;
@@ -60,6 +62,11 @@ namespace zenlera.ASyncWorker.Tests
     public static string PrinterFolder(string _Printer) => Path.Combine(Path.GetTempPath(), "printers", _Printer);
 
     public string[] Mails() => Directory.Exists(Path.Combine(MailDir, "new")) ? Directory.GetFiles(Path.Combine(MailDir, "new")).Select(File.ReadAllText).ToArray() : new string[0];
+
+    /// <summary>
+    /// The decoded text of a mail's base64 part, the attached document
+    /// </summary>
+    public static string Attachment(string _Mail) => Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Match(_Mail, @"base64\n(?:.+\n)*\n([A-Za-z0-9+/=\n]+)").Groups[1].Value));
 
     /// <summary>
     /// A parameterised INSERT of the given column values; gives the new Auftragsnummer for jobs.

@@ -27,8 +27,6 @@ namespace zenlera.ASyncWorker.Tests
         ("Mandant", _Mandant), ("Anzahl", (short)2), ("Drucker", _Drucker), ("AngelegtAm", DateTime.Now) }.Concat(_More).ToArray());
     }
 
-    private object Column(string _Column, int _Auftragsnummer) => db.Scalar($"SELECT {_Column} FROM netDruckauftraege WHERE Auftragsnummer=@Nr", ("Nr", _Auftragsnummer));
-
     [Fact]
     public void StartResetsTheStartedJobsOfItsMandant()
     {
@@ -36,9 +34,9 @@ namespace zenlera.ASyncWorker.Tests
       int fehler = Job("RPTVKRechnung", "Kyocera", 1, OL, ("GestartetAm", DateTime.Now), ("Fehlertext", "Fehler"));
       int andererMandant = Job("RPTVKRechnung", "Kyocera", 2, OL, ("GestartetAm", DateTime.Now));
       new OLPrintQueueTask();
-      Assert.Equal(DBNull.Value, Column("GestartetAm", unterbrochen));
-      Assert.NotEqual(DBNull.Value, Column("GestartetAm", fehler));
-      Assert.NotEqual(DBNull.Value, Column("GestartetAm", andererMandant));
+      Assert.Equal(DBNull.Value, db.Column("GestartetAm", unterbrochen));
+      Assert.NotEqual(DBNull.Value, db.Column("GestartetAm", fehler));
+      Assert.NotEqual(DBNull.Value, db.Column("GestartetAm", andererMandant));
     }
 
     [Fact]
@@ -53,9 +51,9 @@ namespace zenlera.ASyncWorker.Tests
       foreach (string line in new[] { "$Copies=1", "Variante=RPTVKRechnung", "rpCountry=0", "Erfassungsart=4000", "BelegNr=4711" })
         Assert.Contains(line + Environment.NewLine, printed);
       Assert.Single(Regex.Matches(printed, "netAuftragsnummer=").Cast<Match>());
-      Assert.Null(Column("Auftragsnummer", nr));
-      Assert.Equal(DBNull.Value, Column("GestartetAm", andererMandant));
-      Assert.Equal(DBNull.Value, Column("GestartetAm", anderesAddin));
+      Assert.Null(db.Column("Auftragsnummer", nr));
+      Assert.Equal(DBNull.Value, db.Column("GestartetAm", andererMandant));
+      Assert.Equal(DBNull.Value, db.Column("GestartetAm", anderesAddin));
     }
 
     [Fact]
@@ -72,8 +70,8 @@ namespace zenlera.ASyncWorker.Tests
       Assert.Contains("name=Mahnung.pdf", mails.Single(m => m.Contains("Subject: Mahnung")));
       Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), $"{rechnung}.pdf")));
       Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "Mahnung-1.pdf")));
-      Assert.Null(Column("Auftragsnummer", rechnung));
-      Assert.Null(Column("Auftragsnummer", mahnung));
+      Assert.Null(db.Column("Auftragsnummer", rechnung));
+      Assert.Null(db.Column("Auftragsnummer", mahnung));
     }
 
     [Fact]
@@ -86,8 +84,8 @@ namespace zenlera.ASyncWorker.Tests
       try { new OLPrintQueueTask().ExecuteTask(); }
       finally { Settings.SMTPPort = smtpPort; }
       const string Zeit = @"\d\d\.\d\d\.\d{4} \d\d:\d\d:\d\d:\d{3}: ";
-      Assert.Matches("^" + Zeit + "System.InvalidOperationException: Kein Bericht angegeben(.|\n)*\r\n$", (string)Column("Fehlertext", ohneBericht));
-      Assert.Matches("^alt\r\n" + Zeit + "System.Net.Mail.SmtpException(.|\n)*\r\n$", (string)Column("Fehlertext", ohneServer));
+      Assert.Matches("^" + Zeit + "System.InvalidOperationException: Kein Bericht angegeben(.|\n)*\r\n$", (string)db.Column("Fehlertext", ohneBericht));
+      Assert.Matches("^alt\r\n" + Zeit + "System.Net.Mail.SmtpException(.|\n)*\r\n$", (string)db.Column("Fehlertext", ohneServer));
       Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), $"{ohneServer}.pdf")));
     }
 

@@ -34,8 +34,6 @@ namespace zenlera.ASyncWorker.Tests
       return db.Insert("netDruckauftraege", values);
     }
 
-    private bool Exists(int _Auftragsnummer) => db.Scalar("SELECT COUNT(*) FROM netDruckauftraege WHERE Auftragsnummer=@Nr", ("Nr", _Auftragsnummer)).Equals(1);
-
     [Fact]
     public void DataSetJobIsPrintedOnItsPrinter()
     {
@@ -45,7 +43,7 @@ namespace zenlera.ASyncWorker.Tests
       string printed = File.ReadAllText(Path.Combine(QueueFixture.PrinterFolder("Zebra1"), "Regaletikett"));
       Assert.Equal(2, printed.Split(new[] { "Artikel: 2; Mutter" }, StringSplitOptions.None).Length - 1);
       Assert.Contains("Artikel: 1; Schraube", printed);
-      Assert.False(Exists(nr));
+      Assert.Null(db.Column("Auftragsnummer", nr));
     }
 
     [Fact]
@@ -55,7 +53,7 @@ namespace zenlera.ASyncWorker.Tests
       int nr = Job("zenlera.Etikettierung", "Palette", "FILE:C:\\Etiketten\\palette.prn", 1, SharedTests.Compress(SharedTests.Artikel("Palette")));
       new PrintQueueTask().ExecuteTask();
       Assert.Equal("Artikel: 1; Palette" + Environment.NewLine, File.ReadAllText(Path.Combine(QueueFixture.PrinterFolder("Lagerdrucker"), "palette.prn")));
-      Assert.False(Exists(nr));
+      Assert.Null(db.Column("Auftragsnummer", nr));
     }
 
     [Fact]
@@ -65,7 +63,7 @@ namespace zenlera.ASyncWorker.Tests
       int nr = Job(MDE, "Lagerplatz", "Zebra2", 1, null, ("ParameterValues", "{\"@Nummer\":42}"), ("MarkerValues", "{\"#NAME#\":\"Regal A\"}"));
       new PrintQueueTask().ExecuteTask();
       Assert.Equal("Artikel: 42; Regal A" + Environment.NewLine, File.ReadAllText(Path.Combine(QueueFixture.PrinterFolder("Zebra2"), "Lagerplatz")));
-      Assert.False(Exists(nr));
+      Assert.Null(db.Column("Auftragsnummer", nr));
     }
 
     [Fact]
@@ -84,7 +82,7 @@ namespace zenlera.ASyncWorker.Tests
       Assert.Contains("<p>Anbei</p>", mail);
       Assert.Contains("name=export.pdf", mail);
       Assert.Equal("Artikel: 1; Schraube" + Environment.NewLine, QueueFixture.Attachment(mail));
-      Assert.False(Exists(nr));
+      Assert.Null(db.Column("Auftragsnummer", nr));
     }
 
     [Fact]
@@ -102,7 +100,7 @@ namespace zenlera.ASyncWorker.Tests
       Assert.Contains("Ungültige Anzahl Ausfertigungen", Fehlertext(anzahl0));
       Assert.Contains("Datenquelle für Typ \"Artikel\" konnte nicht gefunden werden.", Fehlertext(ohneEtikett));
       Assert.Contains("Es wurde kein SMTP-Server angegeben", Fehlertext(mail));
-      Assert.Equal(DBNull.Value, db.Scalar("SELECT GestartetAm FROM netDruckauftraege WHERE Auftragsnummer=@Nr", ("Nr", fremd)));
+      Assert.Equal(DBNull.Value, db.Column("GestartetAm", fremd));
       Assert.False(Directory.Exists(QueueFixture.PrinterFolder("Zebra1")));
       Assert.Empty(db.Mails());
     }

@@ -77,6 +77,11 @@ namespace zenlera.ASyncWorker.Tests
       return _Table == "netDruckauftraege" ? Convert.ToInt32(Scalar("SELECT MAX(Auftragsnummer) FROM netDruckauftraege")) : 0;
     }
 
+    /// <summary>
+    /// A column of one job, null when the job's row is gone
+    /// </summary>
+    public object Column(string _Column, int _Auftragsnummer) => Scalar($"SELECT {_Column} FROM netDruckauftraege WHERE Auftragsnummer=@Nr", ("Nr", _Auftragsnummer));
+
     public object Scalar(string _Sql, params (string Column, object Value)[] _Parameters)
     {
       using (SqlConnection con = new SqlConExt())

@@ -60,7 +60,7 @@ namespace zenlera.ASyncWorker.Tests
     public void EMailJobsAreMailedWithTheirDocument()
     {
       int rechnung = Job("RPTVKRechnung", null, 1, OL, ("EMailInfo", "{\"Sender\":\"druck@firma.test\",\"From\":\"buchhaltung@firma.test\",\"To\":\"a@kunde.test;b@kunde.test\",\"CC\":\"c@kunde.test\",\"Bcc\":\"d@firma.test\",\"ReplyTo\":\"r@firma.test\",\"Subject\":\"Rechnung 4711\",\"BodyHTML\":\"<b>Anbei</b>\",\"DocumentName\":\"Rechnung.pdf\"}"));
-      int mahnung = Job("RPTFIBUMAMahnung", "FILE:C:\\Belege\\Mahnung-1.pdf", 1, OL, ("EMailInfo", "{\"From\":\"buchhaltung@firma.test\",\"To\":\"a@kunde.test\",\"Subject\":\"Mahnung\",\"Body\":\"Bitte zahlen\",\"DocumentName\":\"Mahnung.pdf\"}"));
+      int mahnung = Job("RPTFIBUMAMahnung", "FILE:C:\\Belege\\Mahnung-1.pdf", 1, OL, ("EMailInfo", "{\"From\":\"buchhaltung@firma.test\",\"To\":\"a@kunde.test\",\"Subject\":\"Mahnung\",\"DocumentName\":\"Mahnung.pdf\"}"));
       new OLPrintQueueTask().ExecuteTask();
       string[] mails = db.Mails();
       string mail = mails.Single(m => m.Contains("Subject: Rechnung 4711"));

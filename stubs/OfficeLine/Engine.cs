@@ -57,7 +57,13 @@ namespace Sagede.OfficeLine.Shared
 {
   public enum ApplicationToken { Abf, AddOn }
 
-  public class MailMessage : System.Net.Mail.MailMessage { }
+  public class MailMessage : System.Net.Mail.MailMessage
+  {
+    /// <summary>
+    /// Null is stored as "", as the framework's MailMessage does on .NET Framework: Mono's SmtpClient refuses a null body beside attachments.
+    /// </summary>
+    public new string Body { get => base.Body; set => base.Body = value ?? ""; }
+  }
 }
 
 namespace Sagede.OfficeLine.Shared.ServerConfiguration

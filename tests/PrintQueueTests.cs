@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 using zenlera.ASyncWorker.Addon.PrintQueue;
@@ -27,11 +28,8 @@ namespace zenlera.ASyncWorker.Tests
 
     private int Job(string _Addin, string _EtikettName, string _Drucker, short _Anzahl, byte[] _Dataset, params (string, object)[] _More)
     {
-      var values = new (string, object)[] { ("Addin", _Addin), ("Kategorie", "Artikel"), ("EtikettName", _EtikettName), ("Mandant", (short)1),
-        ("Dataset", _Dataset), ("Anzahl", _Anzahl), ("Drucker", _Drucker), ("AngelegtAm", DateTime.Now), ("AngelegtVon", "Test") };
-      Array.Resize(ref values, values.Length + _More.Length);
-      _More.CopyTo(values, values.Length - _More.Length);
-      return db.Insert("netDruckauftraege", values);
+      return db.Insert("netDruckauftraege", new (string, object)[] { ("Addin", _Addin), ("Kategorie", "Artikel"), ("EtikettName", _EtikettName), ("Mandant", (short)1),
+        ("Dataset", _Dataset), ("Anzahl", _Anzahl), ("Drucker", _Drucker), ("AngelegtAm", DateTime.Now), ("AngelegtVon", "Test") }.Concat(_More).ToArray());
     }
 
     [Fact]

@@ -26,6 +26,7 @@ namespace zenlera.ASyncWorker.Tests
   {
     public static readonly string Root = FindRoot();
     public string MailDir { get; } = Path.Combine(Path.GetTempPath(), "zenlera-mails-" + Guid.NewGuid().ToString("N"));
+    private string NewMails => Path.Combine(MailDir, "new");
     public int SmtpPort { get; } = FreePort();
     private readonly string dbFile = Path.GetTempFileName();
     private readonly List<Process> processes = new List<Process>();
@@ -56,12 +57,12 @@ namespace zenlera.ASyncWorker.Tests
       Execute("DELETE FROM netDruckauftraege");
       Execute("DELETE FROM netEtikett");
       if (Directory.Exists(PrinterFolder(""))) Directory.Delete(PrinterFolder(""), true);
-      if (Directory.Exists(Path.Combine(MailDir, "new"))) foreach (string mail in Directory.GetFiles(Path.Combine(MailDir, "new"))) File.Delete(mail);
+      if (Directory.Exists(NewMails)) foreach (string mail in Directory.GetFiles(NewMails)) File.Delete(mail);
     }
 
     public static string PrinterFolder(string _Printer) => Path.Combine(Path.GetTempPath(), "printers", _Printer);
 
-    public string[] Mails() => Directory.Exists(Path.Combine(MailDir, "new")) ? Directory.GetFiles(Path.Combine(MailDir, "new")).Select(File.ReadAllText).ToArray() : new string[0];
+    public string[] Mails() => Directory.Exists(NewMails) ? Directory.GetFiles(NewMails).Select(File.ReadAllText).ToArray() : new string[0];
 
     /// <summary>
     /// The decoded text of a mail's base64 part, the attached document

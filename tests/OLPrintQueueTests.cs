@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using Sagede.OfficeLine.Data;
 using Sagede.OfficeLine.Engine;
 using Xunit;
 using zenlera.ASyncWorker.Addon.OLPrintQueue;
@@ -54,6 +58,40 @@ namespace zenlera.ASyncWorker.Tests
       Assert.Null(db.Column("Auftragsnummer", nr));
       Assert.Equal(DBNull.Value, db.Column("GestartetAm", andererMandant));
       Assert.Equal(DBNull.Value, db.Column("GestartetAm", anderesAddin));
+    }
+
+    [Fact]
+    public void AssemblyResolveLeavesOtherAssembliesToTheRuntime()
+    {
+      Assert.Null(OLPrintQueueTask.AssemblyResolve(null, new ResolveEventArgs("Newtonsoft.Json, Version=13.0.0.0, Culture=neutral, PublicKeyToken=30ad4fe6b2a6aeed")));
+    }
+
+    [Fact]
+    public void TimedOutReportReleasesNeitherTheNextJobNorPrintingCompleted()
+    {
+      // The first report prints into a FIFO, so it waits until the test reads it
+      string fifo = Path.Combine(Path.GetTempPath(), "zenlera-" + Guid.NewGuid().ToString("N"));
+      Process.Start("mkfifo", fifo).WaitForExit();
+      Job("RPTVKRechnung", new Uri(fifo).AbsoluteUri);
+      Job("RPTVKLieferschein", "Kyocera");
+      Mandant mandant = ApplicationEngine.CreateSession("OfficeLine", Sagede.OfficeLine.Shared.ApplicationToken.AddOn, null, new Sagede.Core.Tools.NamePasswordCredential("zenlera", "")).CreateMandant(1);
+      List<OLDruckauftrag> jobs;
+      using (var reader = new SqlListOLReader<OLDruckauftrag>(mandant))
+      {
+        reader.Command.CommandText = "SELECT * FROM netDruckauftraege ORDER BY Auftragsnummer";
+        jobs = reader.GetList();
+      }
+      using (var modul = new PrintModul(mandant, mandant.MainDevice.GenericConnection.CreateCommand(default(GenericCommandType), "", false)))
+      {
+        Assert.Throws<Exception>(() => modul.Print(jobs[0], 200));
+        bool completed = modul.PrintingCompleted;
+        File.ReadAllText(fifo);
+        Thread.Sleep(200);
+        modul.Print(jobs[1]);
+        Assert.True(completed);
+        Assert.True(File.Exists(Path.Combine(QueueFixture.PrinterFolder("Kyocera"), "RPTVKLieferschein.txt")));
+      }
+      File.Delete(fifo);
     }
 
     [Fact]

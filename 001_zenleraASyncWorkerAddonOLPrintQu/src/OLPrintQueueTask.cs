@@ -60,6 +60,7 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
             {
                 if (_AssemblyName.Name.StartsWith("Sagede."))
                     _Path = string.Format(OLRootPath + "\\Shared\\" + _AssemblyName.Name + ".dll");
+                else return null;
                 EventLog.WriteEntry("zenlera ASyncWorker", _Path, EventLogEntryType.Information);
                 return Assembly.LoadFrom(_Path);
             }

@@ -83,7 +83,8 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
             reportViewerViewModel.OnPrintComplete += ReportViewerViewModel_OnPrintComplete;
             reportViewerViewModel.OnError += ReportViewerViewModel_OnError;
             // This subscribes the property-held view model, not the local one used for printing,
-            // so OnSendEmail is only wired on that instance.
+            // so OnSendEmail is only wired on that instance, once.
+            ReportViewerViewModel.OnSendEmail -= ReportViewerViewModel_OnSendEmail;
             ReportViewerViewModel.OnSendEmail += ReportViewerViewModel_OnSendEmail;
             // Registered before printing so PrintingCompleted stays false until a completion or
             // error handler removes it.
@@ -104,9 +105,16 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
             // WaitForPrintCommand is true, so the report waits for this explicit print call after
             // loading.
             reportViewerViewModel.PrintReport();
-            // The wait ends on completion or error. On timeout the view model stays in
-            // activeViewModels and its handlers stay attached, so PrintingCompleted remains false.
-            if (AutoResetEvent.WaitOne(_PrintingTimeout) == false)
+            // The wait ends on completion, error or timeout. Then the view model is detached, removed
+            // and disposed, and a signal it may have set meanwhile is cleared, so that a late report
+            // neither releases the next job's wait nor keeps PrintingCompleted false.
+            bool completed = AutoResetEvent.WaitOne(_PrintingTimeout);
+            reportViewerViewModel.OnPrintComplete -= ReportViewerViewModel_OnPrintComplete;
+            reportViewerViewModel.OnError -= ReportViewerViewModel_OnError;
+            activeViewModels.Remove(reportViewerViewModel);
+            reportViewerViewModel.Dispose();
+            AutoResetEvent.Reset();
+            if (completed == false)
                 throw new Exception("Der Vorgang wurde abgebrochen");
         }
 
@@ -320,12 +328,13 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
         }
 
         /// <summary>
-        /// This disposes only the property-held view model; the per-job view models created in
-        /// Print are not disposed here.
+        /// This disposes the property-held view model and the event; the per-job view models
+        /// created in Print are disposed there.
         /// </summary>
         public void Dispose()
         {
             ReportViewerViewModel.Dispose();
+            AutoResetEvent.Dispose();
         }
     }
 }

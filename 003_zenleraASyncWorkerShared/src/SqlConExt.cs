@@ -23,6 +23,8 @@ namespace zenlera.ASyncWorker.Shared
       }
       catch
       {
+        sqlConnection.Dispose();
+        throw;
       }
     }
     public void Dispose()

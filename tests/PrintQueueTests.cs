@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -69,7 +70,7 @@ namespace zenlera.ASyncWorker.Tests
     {
       Label(MDE, "Lieferschein");
       int nr = Job(MDE, "Lieferschein", "NUL", 1, SharedTests.Compress(SharedTests.Artikel("Schraube")), ("EMailInfo",
-        "{\"AbsenderName\":\"Lager\",\"AbsenderEMail\":\"lager@firma.test\",\"Empfaenger\":\"a@kunde.test;b@kunde.test\",\"CC\":\"c@kunde.test\",\"BCC\":\"d@firma.test\",\"Betreff\":\"Ihr Lieferschein\",\"Text\":\"Anbei\",\"TextHTML\":\"<p>Anbei</p>\"}"));
+        "{\"AbsenderName\":\"Lager\",\"AbsenderEMail\":\"lager@firma.test\",\"Empfaenger\":\"a@kunde.test;b@kunde.test\",\"CC\":\"c@kunde.test\",\"BCC\":\"d@firma.test\",\"Betreff\":\"Ihr Lieferschein\",\"Text\":\"Anbei\",\"TextHTML\":\"<p>Anbei</p>\",\"AlsKopie\":true}"));
       new PrintQueueTask().ExecuteTask();
       string mail = Assert.Single(db.Mails());
       Assert.Contains("To: a@kunde.test, b@kunde.test", mail);
@@ -101,6 +102,15 @@ namespace zenlera.ASyncWorker.Tests
       Assert.Equal(DBNull.Value, db.Column("GestartetAm", fremd));
       Assert.False(Directory.Exists(QueueFixture.PrinterFolder("Zebra1")));
       Assert.Empty(db.Mails());
+    }
+
+    [Fact]
+    public void UnreachableDatabaseFailsWithItsCause()
+    {
+      string connectionString = SqlConExt.ConnectionString;
+      SqlConExt.ConnectionString = $"Data Source=127.0.0.1,{QueueFixture.FreePort()};Initial Catalog=zenlera;User ID=sa;Password=zenlera;Connect Timeout=2";
+      try { Assert.IsType<SqlException>(Assert.Throws<CriticalException>(() => new PrintQueueTask().ExecuteTask()).InnerException); }
+      finally { SqlConExt.ConnectionString = connectionString; }
     }
 
     [Fact]

@@ -35,7 +35,7 @@ namespace zenlera.ASyncWorker.Addon.PrintQueue {
                     queryCmd.Parameters.Add("@EtikettName", SqlDbType.VarChar).SetValue(_EtikettName);
                     queryCmd.Parameters.Add("@Mandant", SqlDbType.SmallInt).SetValue(_MandantId);
                     using (SqlDataReader rdr = queryCmd.ExecuteReader()) {
-                        if (rdr.Read()) cmdStr = rdr.GetString(rdr.GetOrdinal("Datenquelle"));
+                        if (rdr.Read()) cmdStr = rdr.GetString("Datenquelle");
                         else throw new Exception($"Datenquelle für Typ \"{_Kategorie}\" konnte nicht gefunden werden.");
                     }
                 }
@@ -238,7 +238,7 @@ namespace zenlera.ASyncWorker.Addon.PrintQueue {
         /// </summary>
         public string TextHTML { get; set; }
         /// <summary>
-        /// Als Kopie anheften (ja/nein). Kopien werden im CC versendet
+        /// Als Kopie anheften (ja/nein). Kopien werden im BCC an den Absender versendet
         /// </summary>
         public bool AlsKopie { get; set; }
         /// <summary>
@@ -322,7 +322,7 @@ namespace zenlera.ASyncWorker.Addon.PrintQueue {
             try {
                 if (_Anzahl <= 0 && !_Design) throw new Exception("Ungültige Anzahl Ausfertigungen");
                 LlProject projectType = LlProject.Label;
-                DBLayer.GetLabelAndPrinter(ref labelSorc, ref printerSorc, ref projectType, _Addin, _Kategorie, _EtikettName, _MandantId);
+                if (!DBLayer.GetLabelAndPrinter(ref labelSorc, ref printerSorc, ref projectType, _Addin, _Kategorie, _EtikettName, _MandantId)) throw new Exception($"Etikett \"{_EtikettName}\" konnte nicht gefunden werden.");
                 using (ListLabel LL = new ListLabel()) {
                     if (_IsDebug) {
                         LL.Debug = LlDebug.LogToFile;
@@ -355,7 +355,7 @@ namespace zenlera.ASyncWorker.Addon.PrintQueue {
                                 exportConfiguration.ExportOptions.Add(LlExportOption.EmailMapiType, "SMTP");
                                 exportConfiguration.ExportOptions.Add(LlExportOption.EmailTo, $"<SMTP:{_EmailInfo.Empfaenger}>");
                                 exportConfiguration.ExportOptions.Add(LlExportOption.EmailCc, _EmailInfo.CC);
-                                exportConfiguration.ExportOptions.Add(LlExportOption.EmailBcc, $"{_EmailInfo.AbsenderEMail}" + (string.IsNullOrWhiteSpace(_EmailInfo.BCC) ? "" : $";{_EmailInfo.BCC}"));
+                                exportConfiguration.ExportOptions.Add(LlExportOption.EmailBcc, (_EmailInfo.AlsKopie ? $"{_EmailInfo.AbsenderEMail}" : "") + (string.IsNullOrWhiteSpace(_EmailInfo.BCC) ? "" : $";{_EmailInfo.BCC}"));
                                 exportConfiguration.ExportOptions.Add(LlExportOption.EmailSubject, _EmailInfo.Betreff);
                                 exportConfiguration.ExportOptions.Add(LlExportOption.EmailSmtphostname, _EmailInfo.SMTPServer);
                                 exportConfiguration.ExportOptions.Add(LlExportOption.EmailSmtphostport, _EmailInfo.SMTPPort);

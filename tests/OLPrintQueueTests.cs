@@ -31,6 +31,23 @@ namespace zenlera.ASyncWorker.Tests
         ("Mandant", _Mandant), ("Anzahl", (short)2), ("Drucker", _Drucker), ("AngelegtAm", DateTime.Now) }.Concat(_More).ToArray());
     }
 
+    /// <summary>
+    /// Mandant 1 of the Office Line database, as the OL add-in opens it
+    /// </summary>
+    private static Mandant Mandant1() => ApplicationEngine.CreateSession("OfficeLine", Sagede.OfficeLine.Shared.ApplicationToken.AddOn, null, new Sagede.Core.Tools.NamePasswordCredential("zenlera", "")).CreateMandant(1);
+
+    /// <summary>
+    /// All queued jobs, read through the add-in's own reader
+    /// </summary>
+    private static List<OLDruckauftrag> Auftraege(Mandant _Mandant)
+    {
+      using (var reader = new SqlListOLReader<OLDruckauftrag>(_Mandant))
+      {
+        reader.Command.CommandText = "SELECT * FROM netDruckauftraege ORDER BY Auftragsnummer";
+        return reader.GetList();
+      }
+    }
+
     [Fact]
     public void StartResetsTheStartedJobsOfItsMandant()
     {
@@ -74,13 +91,8 @@ namespace zenlera.ASyncWorker.Tests
       Process.Start("mkfifo", fifo).WaitForExit();
       Job("RPTVKRechnung", new Uri(fifo).AbsoluteUri);
       Job("RPTVKLieferschein", "Kyocera");
-      Mandant mandant = ApplicationEngine.CreateSession("OfficeLine", Sagede.OfficeLine.Shared.ApplicationToken.AddOn, null, new Sagede.Core.Tools.NamePasswordCredential("zenlera", "")).CreateMandant(1);
-      List<OLDruckauftrag> jobs;
-      using (var reader = new SqlListOLReader<OLDruckauftrag>(mandant))
-      {
-        reader.Command.CommandText = "SELECT * FROM netDruckauftraege ORDER BY Auftragsnummer";
-        jobs = reader.GetList();
-      }
+      Mandant mandant = Mandant1();
+      List<OLDruckauftrag> jobs = Auftraege(mandant);
       using (var modul = new PrintModul(mandant, mandant.MainDevice.GenericConnection.CreateCommand(default(GenericCommandType), "", false)))
       {
         Assert.Throws<Exception>(() => modul.Print(jobs[0], 200));
@@ -142,13 +154,8 @@ namespace zenlera.ASyncWorker.Tests
       };
       foreach (var job in erwartet)
         db.Insert("netDruckauftraege", ("Addin", OL), ("Kategorie", job.Kategorie), ("EtikettName", job.EtikettName), ("Mandant", (short)1));
-      Mandant mandant = ApplicationEngine.CreateSession("OfficeLine", Sagede.OfficeLine.Shared.ApplicationToken.AddOn, null, new Sagede.Core.Tools.NamePasswordCredential("zenlera", "")).CreateMandant(1);
-      using (var reader = new SqlListOLReader<OLDruckauftrag>(mandant))
-      {
-        reader.Command.CommandText = "SELECT * FROM netDruckauftraege ORDER BY Auftragsnummer";
-        var gelesen = reader.GetList().Select(a => (a.EtikettName, a.Erfassungsart, a.ApplicationId));
-        Assert.Equal(erwartet.Select(e => (e.EtikettName, e.Erfassungsart, e.ApplicationId)), gelesen);
-      }
+      var gelesen = Auftraege(Mandant1()).Select(a => (a.EtikettName, a.Erfassungsart, a.ApplicationId));
+      Assert.Equal(erwartet.Select(e => (e.EtikettName, e.Erfassungsart, e.ApplicationId)), gelesen);
     }
   }
 }

@@ -8,7 +8,7 @@ root=$(pwd)
 run="$root/run"
 mkdir -p "$run"
 schema=
-[ -f "$run/zenlera.db" ] || schema=003_zenleraASyncWorkerShared/sql/netDruckauftraege.sql
+[ -f "$run/zenlera.db" ] || schema=zenlera.ASyncWorker.Shared/sql/netDruckauftraege.sql
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServerStub.dll 14330 "$run/zenlera.db" $schema &
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$run/mails" &

@@ -34,7 +34,7 @@ namespace zenlera.ASyncWorker.Tests
     public QueueFixture()
     {
       int sqlPort = FreePort();
-      Process sql = Start("dotnet", $"\"{Path.Combine(Root, "stubs/SqlServer/bin/Debug/net10.0/SqlServerStub.dll")}\" {sqlPort} \"{dbFile}\" \"{Path.Combine(Root, "003_zenleraASyncWorkerShared/sql/netDruckauftraege.sql")}\"");
+      Process sql = Start("dotnet", $"\"{Path.Combine(Root, "stubs/SqlServer/bin/Debug/net10.0/SqlServerStub.dll")}\" {sqlPort} \"{dbFile}\" \"{Path.Combine(Root, "zenlera.ASyncWorker.Shared/sql/netDruckauftraege.sql")}\"");
       if (sql.StandardOutput.ReadLine()?.Contains("listening") != true)
         throw new Exception("SQL Server stand-in did not start");
       Start("/usr/bin/python3", $"-m aiosmtpd -n -l 127.0.0.1:{SmtpPort} -c aiosmtpd.handlers.Mailbox \"{MailDir}\"");

@@ -318,17 +318,17 @@ namespace zenlera.ASyncWorker.Addon.PrintQueue {
         /// <param name="_MandantId">Mandant</param>
         public static void PrintDataSet(string _Addin, string _Kategorie, string _EtikettName, string _Drucker, DataSet _DataSet, EMailInfo _EmailInfo, int _Anzahl, short _MandantId, bool _Design = false, bool _IsDebug = false) {
             if (_DataSet == null) return;
-            MemoryStream labelSorc = null, printerSorc = null;
+            MemoryStream labelSource = null, printerSource = null;
             try {
                 if (_Anzahl <= 0 && !_Design) throw new Exception("Ungültige Anzahl Ausfertigungen");
                 LlProject projectType = LlProject.Label;
-                if (!DBLayer.GetLabelAndPrinter(ref labelSorc, ref printerSorc, ref projectType, _Addin, _Kategorie, _EtikettName, _MandantId)) throw new Exception($"Etikett \"{_EtikettName}\" konnte nicht gefunden werden.");
+                if (!DBLayer.GetLabelAndPrinter(ref labelSource, ref printerSource, ref projectType, _Addin, _Kategorie, _EtikettName, _MandantId)) throw new Exception($"Etikett \"{_EtikettName}\" konnte nicht gefunden werden.");
                 using (ListLabel LL = new ListLabel()) {
                     if (_IsDebug) {
                         LL.Debug = LlDebug.LogToFile;
                         LL.DebugLogFilePath = Path.Combine(Path.GetTempPath(), "debug.log");
                     }
-                    LL.DefinePrintOptions += TmpLL_DefinePrintOptions;
+                    LL.DefinePrintOptions += LL_DefinePrintOptions;
                     LL.LicensingInfo = LLLicensingKey;
                     LL.AutoShowPrintOptions = false;
                     LL.AutoShowSelectFile = false;
@@ -339,13 +339,13 @@ namespace zenlera.ASyncWorker.Addon.PrintQueue {
                     // Anzahl Etikettenkopien
                     if (_Design) {
                         LL.ProjectParameters["LL.IssueCount"].Value = _Anzahl.ToString();
-                        LL.Design(projectType, labelSorc, printerSorc);
-                        DBLayer.SaveLabelAndPrinter(labelSorc, printerSorc, projectType, _Addin, _Kategorie, _EtikettName, _MandantId);
+                        LL.Design(projectType, labelSource, printerSource);
+                        DBLayer.SaveLabelAndPrinter(labelSource, printerSource, projectType, _Addin, _Kategorie, _EtikettName, _MandantId);
                     } else {
                         // E-Mail versenden
                         if (_EmailInfo != null) {
                             using (MemoryStream ms = new MemoryStream()) {
-                                ExportConfiguration exportConfiguration = new ExportConfiguration(LlExportTarget.Pdf, ms, labelSorc, printerSorc) {
+                                ExportConfiguration exportConfiguration = new ExportConfiguration(LlExportTarget.Pdf, ms, labelSource, printerSource) {
                                     ShowResult = false
                                 };
                                 exportConfiguration.ExportOptions.Add(LlExportOption.EmailUsePrintername, "1");
@@ -375,27 +375,27 @@ namespace zenlera.ASyncWorker.Addon.PrintQueue {
                             if (!string.IsNullOrWhiteSpace(_Drucker)) {
                                 if (_Drucker.ToUpperInvariant().StartsWith("FILE:")) {
                                     LL.ProjectParameters["zenlera.Filename"].Value = Path.GetFileName(_Drucker);
-                                    LL.Print(projectType, labelSorc, printerSorc);
+                                    LL.Print(projectType, labelSource, printerSource);
                                 } else {
                                     LL.ProjectParameters["zenlera.Filename"].Value = _EtikettName;
                                     LL.AutoProjectType = projectType;
-                                    LL.AutoProjectStream = labelSorc;
+                                    LL.AutoProjectStream = labelSource;
                                     LL.Print(_Drucker);
                                 }
                             } else {
                                 LL.ProjectParameters["zenlera.Filename"].Value = _EtikettName;
-                                LL.Print(projectType, labelSorc, printerSorc);
+                                LL.Print(projectType, labelSource, printerSource);
                             }
                         }
                     }
                 }
             } finally {
-                if (labelSorc != null) labelSorc.Dispose();
-                if (printerSorc != null) printerSorc.Dispose();
+                if (labelSource != null) labelSource.Dispose();
+                if (printerSource != null) printerSource.Dispose();
             }
         }
 
-        private static void TmpLL_DefinePrintOptions(object sender, EventArgs e) {
+        private static void LL_DefinePrintOptions(object sender, EventArgs e) {
             ListLabel printLL = sender as ListLabel;
             if (printLL == null) return;
             try {

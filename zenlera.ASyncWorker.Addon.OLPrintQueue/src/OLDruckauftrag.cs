@@ -82,8 +82,7 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
                     Erfassungsart = Erfassungstypen.Lastschriftavis;
             }
             Mandant = _Reader.GetInt16("Mandant");
-            var _BinaryPayload = _Reader.GetBytes("Dataset");
-            DataSet = _BinaryPayload.ToDataSetFromCompByteArray();
+            DataSet = _Reader.GetBytes("Dataset").ToDataSetFromCompByteArray();
             NamedParameters = PrintParamCollection.FromJSON(_Reader.GetString("ParameterValues"))?.ToNamedParameters();
             MarkerValues = _Reader.GetString("MarkerValues").ToMarkerValuesFromJSON();
             EMailInfo = _Reader.GetString("EMailInfo").ToEMailInfoFromJSON();
@@ -124,8 +123,7 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
                     Erfassungsart = Erfassungstypen.Lastschriftavis;
             }
             Mandant = _Reader.GetInt16("Mandant").Value;
-            var _BinaryPayload = _Reader.GetBytes("Dataset");
-            DataSet = _BinaryPayload.ToDataSetFromCompByteArray();
+            DataSet = _Reader.GetBytes("Dataset").ToDataSetFromCompByteArray();
             NamedParameters = PrintParamCollection.FromJSON(_Reader.GetString("ParameterValues"))?.ToNamedParameters();
             MarkerValues = _Reader.GetString("MarkerValues").ToMarkerValuesFromJSON();
             EMailInfo = _Reader.GetString("EMailInfo").ToEMailInfoFromJSON();

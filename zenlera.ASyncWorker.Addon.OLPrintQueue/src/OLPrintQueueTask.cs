@@ -20,7 +20,7 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
     {
         private const string SAGEOLROOTKEY = "SOFTWARE\\Sage\\Office Line\\9.0";
         private const double DefaultTimerIntervalMs = 10000d;
-        private const int DefaultPrintingTimeout = 30000;
+        internal const int DefaultPrintingTimeout = 30000;
         private const string AddinName = "Sage.Reporting";
 
         private static string OLRootPath = ResolveOLRootPath();
@@ -59,7 +59,7 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
             else
             {
                 if (_AssemblyName.Name.StartsWith("Sagede."))
-                    _Path = string.Format(OLRootPath + "\\Shared\\" + _AssemblyName.Name + ".dll");
+                    _Path = OLRootPath + "\\Shared\\" + _AssemblyName.Name + ".dll";
                 else return null;
                 EventLog.WriteEntry("zenlera ASyncWorker", _Path, EventLogEntryType.Information);
                 return Assembly.LoadFrom(_Path);
@@ -116,7 +116,7 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
                             _PrintModul.Print(_Auftrag, PrintingTimeout);
                             if (_Auftrag.EMailInfo != null)
                             {
-                                using (SmtpClient _Smtp = new SmtpClient(Settings.SMTPServer, Settings.SMTPPort.ToInt() ?? 0))
+                                using (SmtpClient _Smtp = new SmtpClient(Settings.SMTPServer, Settings.SMTPPort))
                                 {
                                     _Smtp.UseDefaultCredentials = false;
                                     _Smtp.Credentials = new NetworkCredential(Settings.SMTPUser, Settings.SMTPPassword);

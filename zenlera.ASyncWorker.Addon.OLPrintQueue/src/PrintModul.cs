@@ -45,7 +45,7 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
         /// one job's completion can release another job's wait.
         /// </summary>
         private AutoResetEvent AutoResetEvent = new AutoResetEvent(false);
-        public void Print(OLDruckauftrag _OLDruckauftrag, int _PrintingTimeout = 30000)
+        public void Print(OLDruckauftrag _OLDruckauftrag, int _PrintingTimeout = OLPrintQueueTask.DefaultPrintingTimeout)
         {
             // E-mail jobs are printed to a file in the temp folder; the printer becomes a file URI
             // for that path.
@@ -65,13 +65,13 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
             var baseNPs = buildNamedParameters(_OLDruckauftrag);
             if (_OLDruckauftrag.NamedParameters?.Count > 0)
             {
-                foreach (var _ocfNP in _OLDruckauftrag.NamedParameters)
+                foreach (var auftragNP in _OLDruckauftrag.NamedParameters)
                 {
-                    var baseNP = baseNPs.TryGetItem(_ocfNP.KeyValue);
+                    var baseNP = baseNPs.TryGetItem(auftragNP.KeyValue);
                     if (baseNP != null)
-                        baseNP.Value = _ocfNP.Value;
+                        baseNP.Value = auftragNP.Value;
                     else
-                        baseNPs.Add(_ocfNP);
+                        baseNPs.Add(auftragNP);
                 }
             }
             var reportViewerViewModel = new ReportViewerViewModel
@@ -270,7 +270,7 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
                 {
                     Name = "$Language",
                     DataType = Sagede.Shared.RealTimeData.Common.Enumerations.DataTypeSimple.String,
-                    Value = _OLDruckauftrag.Sprache?.ToString()
+                    Value = _OLDruckauftrag.Sprache
                 },
                 new NamedParameter
                 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.Text;
 using Newtonsoft.Json;
 using zenlera.ASyncWorker.Shared;
@@ -35,9 +34,7 @@ namespace zenlera.ASyncWorker.Addon.OLPrintQueue
         public string Variante { get; } = null;
         public Int16 Mandant { get; }
         public bool IstKopie { get; } = false;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly int? _belID = null;
-        public int? BelID => _belID;
+        public int? BelID { get; } = null;
         public DataSet DataSet { get; }
         public NamedParameters NamedParameters { get; } = null;
         public Dictionary<string, string> MarkerValues { get; }
